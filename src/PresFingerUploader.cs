@@ -60,6 +60,7 @@ namespace DLL_SFApi
         public void Upload(string postData, string hash)
         {
           
+            wc.Headers.Set("appid", appid);
             wc.Headers.Set("hash", hash);
             wc.Headers[HttpRequestHeader.ContentType] = "application/json";
            
@@ -105,8 +106,9 @@ namespace DLL_SFApi
             UploadMom(fingerprint, gtins, prescriptionMajor.Clinic);
         }
         /// <summary>
-        /// Posts form fields data_hash, clinic_id and gtins to PpnnBaseAddr. Failures are only
-        /// logged.
+        /// Posts form fields data_hash, clinic_id and gtins to PpnnBaseAddr, then sets this
+        /// prescription's row, signed with the current key, to ToMom (2). Failures are only logged
+        /// and leave the status as it was.
         /// </summary>
         public void UploadMom(string data_hash,string gts,string clinic_id)
         {
@@ -119,13 +121,13 @@ namespace DLL_SFApi
             try
             {
                 wc.UploadValues("/api/v1/product/traces", "POST", nvc);
+                UpdateStatusInDB(2, CalcHash());
             }
             catch (Exception e)
             {
                 logger.errLog(e, "");
             }
             
-            UpdateStatusInDB(2, fingerprint);
         }
 
         /// <summary>
@@ -244,8 +246,7 @@ namespace DLL_SFApi
         }
 
         /// <summary>
-        /// The appid header is fixed in the constructor, so setting this later does not change
-        /// requests.
+        /// Sent as the appid header with each upload.
         /// </summary>
         public string Appid
         {
