@@ -64,10 +64,10 @@ namespace DLL_SFApi
             wc.Headers.Set("hash", hash);
             wc.Headers[HttpRequestHeader.ContentType] = "application/json";
            
-            // Any existing row for this hash, including a Saved one, returns early. Only
-            // unrecorded hashes are posted.
+            // A row for this hash that reached the platform returns early. Unrecorded and Saved
+            // hashes are posted.
             CheckHashInDB(hash);
-            if (sycStatus != TraceSyncStatus.None)
+            if (sycStatus != TraceSyncStatus.None && sycStatus != TraceSyncStatus.Saved)
             {
                 return;
             }
@@ -142,6 +142,8 @@ namespace DLL_SFApi
         private void SaveUploadData(string postData,string hash,int status)
         {
             gtins=JsonConvert.SerializeObject(prescriptionMajor.Gtins);
+            // A Saved row for this hash is kept; Upload sets its status after this.
+            if (sycStatus == TraceSyncStatus.Saved) return;
             string sql = string.Format("insert into {0}(post_json,data_hash,hash,gtins,status) values(",this.tableName);
             sql += string.Format("'{0}','{1}','{2}','{3}','{4}'",SqlText(postData), SqlText(fingerprint), SqlText(hash), SqlText(gtins),status);
             sql += ")";

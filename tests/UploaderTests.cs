@@ -95,6 +95,22 @@ namespace DLL_SFApi.Tests
         }
 
         [Fact]
+        public void SavedRow_IsPostedAgainFromTheList()
+        {
+            PresFingerUploader uploader = Uploader("RX-250", "test-key");
+            uploader.Appid = "other-app";
+            uploader.Upload();
+            uploader.Appid = "test-app";
+            foreach (Tuple<string, string> unuploaded in uploader.GetAllUnupload())
+            {
+                uploader.Upload(unuploaded.Item1, unuploaded.Item2);
+            }
+
+            Assert.Equal(2, Convert.ToInt32(Rows(3).Single()["status"]));
+            Assert.Equal(uploader.Fingerprint, SfStandIn.Traces.Single()["data_hash"]);
+        }
+
+        [Fact]
         public void UnreachableServers_AreLoggedAndLeaveTheStatus()
         {
             PresFingerUploader uploader = Uploader("RX-300", "test-key");
