@@ -34,7 +34,7 @@ namespace DLL_SFApi
         private string ppnnBaseAddr = "http://203.0.113.10:6000";
         DLL_Error_Log.clsErrorLog logger = new DLL_Error_Log.clsErrorLog();
 
-        TraceSyncStatus sycStatus = TraceSyncStatus.None;
+        TraceSyncStatus syncStatus = TraceSyncStatus.None;
         DLL_Connection.clsDB dbSave=new DLL_Connection.clsDB();
         private string tableName = "sf_trace";
         private string gtins;
@@ -67,7 +67,7 @@ namespace DLL_SFApi
             // A row for this hash that reached the platform returns early. Unrecorded and Saved
             // hashes are posted.
             CheckHashInDB(hash);
-            if (sycStatus != TraceSyncStatus.None && sycStatus != TraceSyncStatus.Saved)
+            if (syncStatus != TraceSyncStatus.None && syncStatus != TraceSyncStatus.Saved)
             {
                 return;
             }
@@ -143,7 +143,7 @@ namespace DLL_SFApi
         {
             gtins=JsonConvert.SerializeObject(prescriptionMajor.Gtins);
             // A Saved row for this hash is kept; Upload sets its status after this.
-            if (sycStatus == TraceSyncStatus.Saved) return;
+            if (syncStatus == TraceSyncStatus.Saved) return;
             string sql = string.Format("insert into {0}(post_json,data_hash,hash,gtins,status) values(",this.tableName);
             sql += string.Format("'{0}','{1}','{2}','{3}','{4}'",SqlText(postData), SqlText(fingerprint), SqlText(hash), SqlText(gtins),status);
             sql += ")";
@@ -157,11 +157,11 @@ namespace DLL_SFApi
             DataTable dt=db.DataTable;
             if(dt!=null&&dt.Rows.Count>0){
                 int st=Convert.ToInt32(dt.Rows[0]["status"]);
-                this.sycStatus=(TraceSyncStatus)st;
+                this.syncStatus=(TraceSyncStatus)st;
             }
             else
             {
-                this.sycStatus = TraceSyncStatus.None ;
+                this.syncStatus = TraceSyncStatus.None ;
             }
         }
         /// <summary>
