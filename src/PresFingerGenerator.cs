@@ -15,9 +15,7 @@ namespace DLL_SFApi
         public string GenFingerprint()
         {
             // Any change to PrescriptionMajor.ToString() output changes every fingerprint.
-            string str = prescriptionMajor.ToString();
-            string code = com.sf.bdp.algorithm.GetHashFromJson.getRootHashFromJson(str);
-             return code;
+            return com.sf.bdp.algorithm.GetHashFromJson.getRootHashFromJson(prescriptionMajor.ToString());
         }
     }
 }

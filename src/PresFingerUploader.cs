@@ -121,7 +121,7 @@ namespace DLL_SFApi
             try
             {
                 wc.UploadValues("/api/v1/product/traces", "POST", nvc);
-                UpdateStatusInDB(2, CalcHash());
+                UpdateStatusInDB((int)TraceSyncStatus.ToMom, CalcHash());
             }
             catch (Exception e)
             {
@@ -184,8 +184,7 @@ namespace DLL_SFApi
             PostBody postb = JsonConvert.DeserializeObject<PostBody>(dr["post_json"].ToString());
             List<string> lsGtins = JsonConvert.DeserializeObject<List<string>>(dr["gtins"].ToString());
             // Convert.ToDateTime parses eventTime with the current culture.
-            PrescriptionMajor presM = new PrescriptionMajor(postb.prescriptionNo, postb.hostpitalID, lsGtins.ToArray(), Convert.ToDateTime(postb.eventTime));
-            return presM;
+            return new PrescriptionMajor(postb.prescriptionNo, postb.hostpitalID, lsGtins.ToArray(), Convert.ToDateTime(postb.eventTime));
         }
         public void UpdateStatusInDB(int status,string hash)
         {
